@@ -1,0 +1,7 @@
+using DraneZa.Shared;
+
+namespace DraneZa.Server;
+
+public class GameLogic
+{
+}
