@@ -599,6 +599,16 @@ public class LobbyState
     /// The creation timestamp.
     /// </summary>
     public DateTime CreatedAt { get; set; }
+
+    /// <summary>
+    /// The map of the play area (null until it has been loaded).
+    /// </summary>
+    public MapDataPayload? MapData { get; set; }
+
+    /// <summary>
+    /// Whether the map is ready for the clients.
+    /// </summary>
+    public bool MapDataReady { get; set; }
 }
 
 /// <summary>
@@ -698,4 +708,68 @@ public class LobbySnapshot
     /// Tie policy for voting.
     /// </summary>
     public TiePolicy TiePolicy { get; set; }
+}
+
+/// <summary>
+/// Client-facing copy of the map data (without the server-only reachable positions).
+/// </summary>
+public class MapDataPayload
+{
+    public Position Center { get; set; }
+    public double RadiusMeters { get; set; }
+    public List<MapBuilding> Buildings { get; set; } = new();
+    public List<MapPathway> Pathways { get; set; } = new();
+    public List<MapArea> Areas { get; set; } = new();
+    public List<MapPOI> PointsOfInterest { get; set; } = new();
+
+    /// <summary>
+    /// Copies the client-facing parts of the map data.
+    /// </summary>
+    public static MapDataPayload FromMapData(MapData mapData) => new()
+    {
+        Center = mapData.Center,
+        RadiusMeters = mapData.RadiusMeters,
+        Buildings = mapData.Buildings,
+        Pathways = mapData.Pathways,
+        Areas = mapData.Areas,
+        PointsOfInterest = mapData.PointsOfInterest
+    };
+}
+
+/// <summary>
+/// Payload sent when the game enters the loading phase.
+/// </summary>
+public class GameStartingPayload
+{
+    public string? Message { get; set; }
+}
+
+/// <summary>
+/// Payload carrying the map data to all players.
+/// </summary>
+public class MapDataReadyPayload
+{
+    public MapDataPayload? MapData { get; set; }
+    public Position PlayAreaCenter { get; set; }
+    public double PlayAreaRadius { get; set; }
+}
+
+/// <summary>
+/// Payload sent when a player confirms receiving the map data.
+/// </summary>
+public class PlayerMapDataReceivedPayload
+{
+    public required string ClientUuid { get; set; }
+    public required string DisplayName { get; set; }
+    public int PlayersReady { get; set; }
+    public int TotalPlayers { get; set; }
+}
+
+/// <summary>
+/// Payload sent when a player arrives at the meeting location.
+/// </summary>
+public class PlayerArrivedAtMeetingPayload
+{
+    public required string ClientUuid { get; set; }
+    public required string MeetingId { get; set; }
 }

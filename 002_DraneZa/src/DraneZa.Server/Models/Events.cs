@@ -42,11 +42,6 @@ public class GameEndedPayload
     public List<string>? Winners { get; set; }
 }
 
-public class ReturnedToLobbyPayload
-{
-    public string? Message { get; set; } = "Game ended. Returning to lobby.";
-}
-
 public class HostChangedPayload
 {
     public required string NewHostId { get; set; }

@@ -64,6 +64,7 @@ public class CreateLobbyResponse : Message
     public string? JoinCode { get; set; }
     public string? LobbyId { get; set; }
     public string? Error { get; set; }
+    public LobbyState? LobbyState { get; set; }
 }
 
 public class JoinLobby : Message
@@ -220,4 +221,21 @@ public class ActivateRepairStation : Message
 {
     public override string Type => "ActivateRepairStation";
     public required string StationId { get; set; }
+}
+
+public class MapDataReceived : Message
+{
+    public override string Type => "MapDataReceived";
+}
+
+public class ReturnToLobby : Message
+{
+    public override string Type => "ReturnToLobby";
+}
+
+// Message type names read by the API models (keys of MessageSerializer's table)
+public static class MessageType
+{
+    public const string Event = "GameEvent";
+    public const string DeactivateRepairStation = "DeactivateRepairStation";
 }

@@ -1,5 +1,4 @@
 using System.Security.Cryptography;
-using DraneZa.Server.Models;
 using Microsoft.Extensions.Logging;
 
 namespace DraneZa.Server;

@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
-using DraneZa.Server.Json;
 using Microsoft.Extensions.Logging;
 
 namespace DraneZa.Server;
@@ -28,6 +27,32 @@ public partial class Program
 
     public static async Task Main(string[] args)
     {
+        // Parse command line arguments
+        var portMinutes = -1;
+        
+        for (var i = 0; i < args.Length; i++)
+        {
+            if (args[i] == "--port-minus-n" && i + 1 < args.Length)
+            {
+                if (int.TryParse(args[i + 1], out portMinutes))
+                {
+                    Console.WriteLine($"Welcome test-server! Exiting in {portMinutes}!");
+                    i++; // Skip next arg
+                }
+            }
+        }
+        
+        // Start timer task if in test mode
+        if (portMinutes >= 0)
+        {
+            _ = Task.Run(async () =>
+            {
+                await Task.Delay(portMinutes * 60 * 1000);
+                Console.WriteLine($"The server has been running for {portMinutes}min and is shutting down now automatically due to the note \"Exits in N min\"");
+                Environment.Exit(0);
+            });
+        }
+
         // Nastavení UTF-8 pro konzoli (podpora emoji a diakritiky)
         Console.OutputEncoding = System.Text.Encoding.UTF8;
 

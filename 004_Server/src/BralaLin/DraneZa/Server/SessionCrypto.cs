@@ -124,8 +124,8 @@ public static class ClientEncryptionHelper
         using var rsa = RSA.Create();
         rsa.ImportFromPem(rsaPublicKeyPem);
 
-        var encryptedKey = rsa.Encrypt(key, RSAEncryptionPadding.OaepSHA256);
-        var encryptedIv = rsa.Encrypt(iv, RSAEncryptionPadding.OaepSHA256);
+        var encryptedKey = rsa.Encrypt(key, RSAEncryptionPadding.OaepSHA1);
+        var encryptedIv = rsa.Encrypt(iv, RSAEncryptionPadding.OaepSHA1);
 
         return (Convert.ToBase64String(encryptedKey), Convert.ToBase64String(encryptedIv));
     }

@@ -33,7 +33,7 @@ class RemovePlayerAction : LobbyAction
 class HandleMessageAction : LobbyAction
 {
     public required string ClientUuid { get; set; }
-    public required DraneZa.Shared.Message Message { get; set; }
+    public required Message Message { get; set; }
 }
 
 /// <summary>

@@ -1,5 +1,3 @@
-using DraneZa.Shared;
-
 namespace DraneZa.Server;
 
 /// <summary>

@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text;
-using DraneZa.Shared;
 using Microsoft.Extensions.Logging;
 
 namespace DraneZa.Server;
@@ -124,7 +123,7 @@ public class LobbyManager
             return (null, "Špatné heslo");
         }
 
-        if (lobby.Phase != LobbyPhase.Lobby && !lobby.Settings.AllowJoinInProgress)
+        if (lobby.Phase != GamePhase.Lobby && !lobby.Settings.AllowJoinInProgress)
         {
             return (null, "Hra již probíhá");
         }
