@@ -37,4 +37,44 @@ public class ServerTests
         Assert.False(response.Success);
         Assert.False(string.IsNullOrEmpty(response.Error));
     }
+
+    [Fact]
+    public async Task Positions_reach_the_others_once_per_tick()
+    {
+        using var server = await TestServer.StartAsync(new ServerConfig { OverpassEnabled = false, PositionBroadcastRateMs = 500 });
+        var clients = new List<GameClient.GameConnection>();
+        try
+        {
+            foreach (var name in new[] { "p1", "p2", "p3" })
+                clients.Add(await server.ConnectAsync(name, name));
+            await clients[0].SendAsync(new CreateLobby());
+            var code = (await clients[0].WaitForAsync<CreateLobbyResponse>()).JoinCode!;
+            foreach (var client in clients.Skip(1))
+            {
+                await client.SendAsync(new JoinLobby { JoinCode = code });
+                Assert.True((await client.WaitForAsync<JoinLobbyResponse>()).Success);
+            }
+            await clients[0].SendAsync(new StartGame());
+            foreach (var client in clients)
+                await client.SendAsync(new MapDataReceived());
+            await clients[1].WaitForEventAsync("RoleAssigned");
+
+            var moved = new Position(50.00005, 14.0);
+            await clients[1].SendAsync(new UpdatePosition { Position = moved });
+            await clients[0].WaitForAsync<PositionBroadcast>(b => b.Players.Any(p => p.ClientUuid == "p2" && p.Position == moved));
+
+            var count = 0;
+            var until = DateTime.UtcNow.AddSeconds(2.6);
+            while (DateTime.UtcNow < until)
+            {
+                try { await clients[0].WaitForAsync<PositionBroadcast>(timeoutMs: (int)(until - DateTime.UtcNow).TotalMilliseconds + 1); count++; }
+                catch (OperationCanceledException) { }
+            }
+            Assert.InRange(count, 4, 6);
+        }
+        finally
+        {
+            clients.ForEach(c => c.Dispose());
+        }
+    }
 }

@@ -388,7 +388,8 @@ public class LobbyActor : IDisposable
                 ClientUuid = action.ClientUuid,
                 DisplayName = action.DisplayName,
                 IsOwner = action.IsOwner,
-                Position = Settings.PlayAreaCenter
+                Position = Settings.PlayAreaCenter,
+                ConnectedAt = DateTime.UtcNow
             };
 
             _players[action.ClientUuid] = player;
@@ -626,7 +627,7 @@ public class LobbyActor : IDisposable
         try
         {
             // Fetch map data BEFORE starting the game
-            if (_overpassService != null)
+            if (_overpassService != null && Settings.OverpassEnabled)
             {
                 var mapData = await _overpassService.FetchMapDataAsync(Settings.PlayAreaCenter, Settings.PlayAreaRadius);
                 Settings.MapData = mapData;

@@ -332,7 +332,7 @@ public class GameLogic
         var aliveImpostors = players.Values.Count(p => p.State == PlayerState.Alive && p.Role == PlayerRole.Impostor);
 
         // Impostor win: impostoři >= crew
-        if (aliveImpostors >= aliveCrew && aliveCrew > 0)
+        if (aliveImpostors >= aliveCrew && aliveImpostors > 0)
         {
             return (true, "Impostor", "Impostoři mají převahu");
         }

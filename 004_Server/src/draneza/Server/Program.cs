@@ -78,7 +78,7 @@ public partial class Program
         _statsDb = new StatsDb(Path.Combine(_config.DataPath, "stats.db"), _loggerFactory.CreateLogger<StatsDb>());
         _persistence = new Persistence(_config, _loggerFactory.CreateLogger<Persistence>());
         _overpassService = new OverpassService(_config, _loggerFactory.CreateLogger<OverpassService>());
-        _lobbyManager = new LobbyManager(_config, _loggerFactory.CreateLogger<LobbyManager>(), _statsDb, _persistence, _overpassService);
+        _lobbyManager = new LobbyManager(_config, _loggerFactory, _statsDb, _persistence, _overpassService);
         _adminPanel = new AdminPanel(_loggerFactory.CreateLogger<AdminPanel>(), _config, _lobbyManager, _statsDb);
 
         _logger.LogInformation("DraneZa Server spouštím...");
@@ -678,9 +678,9 @@ public partial class Program
             using var timer = new PeriodicTimer(TimeSpan.FromMilliseconds(_config.PositionBroadcastRateMs));
             while (await timer.WaitForNextTickAsync(_cts.Token))
             {
-                foreach (var client in _clients.Values)
+                foreach (var lobby in _clients.Values.Select(c => c.Lobby).OfType<LobbyActor>().Distinct())
                 {
-                    client.Lobby?.BroadcastPositions();
+                    lobby.BroadcastPositions();
                 }
             }
         }

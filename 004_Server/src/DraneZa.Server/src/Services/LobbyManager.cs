@@ -18,16 +18,18 @@ public class LobbyManager
     
     private readonly ServerConfig _config;
     private readonly ILogger<LobbyManager> _logger;
+    private readonly ILoggerFactory _loggerFactory;
     private readonly StatsDb _statsDb;
     private readonly Persistence _persistence;
     private readonly OverpassService _overpassService;
     
     private const string JoinCodeChars = "23456789ABCDEFGHJKMNPQRSTUVWXYZ"; // Bez nejednoznačných znaků
 
-    public LobbyManager(ServerConfig config, ILogger<LobbyManager> logger, StatsDb statsDb, Persistence persistence, OverpassService overpassService)
+    public LobbyManager(ServerConfig config, ILoggerFactory loggerFactory, StatsDb statsDb, Persistence persistence, OverpassService overpassService)
     {
         _config = config;
-        _logger = logger;
+        _loggerFactory = loggerFactory;
+        _logger = loggerFactory.CreateLogger<LobbyManager>();
         _statsDb = statsDb;
         _persistence = persistence;
         _overpassService = overpassService;
@@ -62,7 +64,7 @@ public class LobbyManager
             OverpassEnabled = _config.OverpassEnabled
         };
 
-        var lobbyLogger = _logger.CreateLogger<LobbyActor>();
+        var lobbyLogger = _loggerFactory.CreateLogger<LobbyActor>();
         var lobby = new LobbyActor(lobbyId, settings, _config, lobbyLogger, _statsDb, _persistence, _overpassService);
         
         // Přidat lobby
