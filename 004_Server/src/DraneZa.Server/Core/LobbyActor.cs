@@ -1330,6 +1330,10 @@ public class LobbyActor : IDisposable
         if (_phase != GamePhase.Playing && _phase != GamePhase.Meeting)
             return;
 
+        // Během výpadku komunikace se pozice neposílají
+        if (IsCommsBlocked())
+            return;
+
         var playerPositions = _players.Values.Select(p => new PlayerPositionInfo
         {
             ClientUuid = p.ClientUuid,
@@ -1564,6 +1568,14 @@ public class LobbyActor : IDisposable
         station.RepairingPlayerId = player.ClientUuid;
         station.RepairStartTime = DateTime.UtcNow;
 
+        var startedEvt = CreateEvent("RepairStarted", player.ClientUuid, new RepairStartedPayload
+        {
+            SabotageId = _currentSabotage.SabotageId,
+            StationId = station.StationId,
+            PlayerId = player.ClientUuid
+        });
+        PersistAndBroadcast(startedEvt);
+
         _logger.LogInformation("Oprava zahájena: {Station} by {Player}", station.Name, player.DisplayName);
 
         // Dokončení opravy po uplynutí doby držení u stanice
@@ -1653,6 +1665,16 @@ public class LobbyActor : IDisposable
         // Stanice opravená
         station.IsRepaired = true;
 
+        var progressEvt = CreateEvent("RepairProgress", action.PlayerId, new RepairProgressPayload
+        {
+            SabotageId = _currentSabotage.SabotageId,
+            StationId = station.StationId,
+            PlayerId = action.PlayerId,
+            ProgressMs = (int)(DateTime.UtcNow - station.RepairStartTime!.Value).TotalMilliseconds,
+            RequiredMs = station.RepairDurationMs
+        });
+        PersistAndBroadcast(progressEvt);
+
         if (_currentSabotage.RequiredSimultaneousRepairs == 1)
         {
             // Jedna stanice stačí
@@ -1688,6 +1710,9 @@ public class LobbyActor : IDisposable
                     CompleteSabotageRepair(repairerIds);
                 }
             }
+
+            // Nesimultánní opravy - reset starších
+            CheckSabotageRepairComplete(action.PlayerId, action.StationId);
         }
     }
 
