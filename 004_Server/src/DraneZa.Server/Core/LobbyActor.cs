@@ -626,7 +626,7 @@ public class LobbyActor : IDisposable
         try
         {
             // Fetch map data BEFORE starting the game
-            if (_overpassService != null)
+            if (_overpassService != null && Settings.OverpassEnabled)
             {
                 var mapData = await _overpassService.FetchMapDataAsync(Settings.PlayAreaCenter, Settings.PlayAreaRadius);
                 Settings.MapData = mapData;
@@ -641,6 +641,7 @@ public class LobbyActor : IDisposable
             var mapDataPayload = Settings.MapData != null 
                 ? MapDataPayload.FromMapData(Settings.MapData) 
                 : null;
+            Settings.MapDataPayload = mapDataPayload;
 
             // Broadcast map data to ALL players
             var mapDataEvt = CreateEvent("MapDataReady", player.ClientUuid, new MapDataReadyPayload
