@@ -642,6 +642,7 @@ public class LobbyActor : IDisposable
             var mapDataPayload = Settings.MapData != null 
                 ? MapDataPayload.FromMapData(Settings.MapData) 
                 : null;
+            Settings.MapDataPayload = mapDataPayload;
 
             // Broadcast map data to ALL players
             var mapDataEvt = CreateEvent("MapDataReady", player.ClientUuid, new MapDataReadyPayload
