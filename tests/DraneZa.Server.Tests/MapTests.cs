@@ -67,24 +67,17 @@ public class MapTests
     public async Task StartGame_keeps_the_map_in_the_lobby_state()
     {
         using var overpass = new FakeOverpass();
-        var config = overpass.Config();
-        var folder = Directory.CreateTempSubdirectory("draneza-map-").FullName;
-        config.DataPath = folder;
-        using var stats = new StatsDb(Path.Combine(folder, "stats.db"), NullLogger<StatsDb>.Instance);
-        var manager = new LobbyManager(config, NullLogger<LobbyManager>.Instance, stats,
-            new Persistence(config, NullLogger<Persistence>.Instance), new OverpassService(config, NullLogger.Instance));
-        var (lobby, _, _) = await manager.CreateLobbyAsync("owner", "Owner", new CreateLobby { PlayAreaCenter = Center, PlayAreaRadius = 200 });
-        await lobby!.AddPlayerAsync("other", "Other", isOwner: false);
+        using var harness = await new LobbyHarness(c => (c.OverpassEnabled, c.OverpassApiUrl) = (true, overpass.Config().OverpassApiUrl))
+            .WithPlayersAsync("owner", "other");
+        var lobby = harness.Lobby;
 
         await lobby.HandleMessageAsync("owner", new StartGame());
-        await lobby.AddPlayerAsync("other", "Other", isOwner: false); // the lobby runs one action at a time
+        await harness.WaitForEventAsync("other", "MapDataReady");
 
         var state = lobby.GetLobbyState();
         Assert.Equal(GamePhase.Loading, state.Phase);
         Assert.True(state.MapDataReady);
         Assert.Single(state.MapData!.Buildings);
-        lobby.Dispose();
-        Directory.Delete(folder, recursive: true);
     }
 
     [Fact]
