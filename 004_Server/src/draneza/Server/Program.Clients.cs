@@ -33,8 +33,9 @@ public partial class Program
             // Hráč zůstává v lobby, aby ho našel Reconnect
             if (client != null)
             {
-                _clients.TryRemove(new KeyValuePair<string, ConnectedClient>(client.ClientUuid, client));
-                client.Lobby?.UnregisterConnection(client.ClientUuid);
+                // Pokud se hráč mezitím připojil znovu, jeho nové spojení v lobby zůstává
+                if (_clients.TryRemove(new KeyValuePair<string, ConnectedClient>(client.ClientUuid, client)))
+                    client.Lobby?.UnregisterConnection(client.ClientUuid);
                 _logger.LogInformation("Klient {Uuid} odpojen", client.ClientUuid);
             }
             tcpClient.Close();
