@@ -516,6 +516,7 @@ public partial class Program
             if (path.StartsWith("/admin"))
             {
                 await _adminPanel.HandleRequestAsync(context);
+                if (response.StatusCode != 101) response.Close(); // WebSocket (101) zavírá spojení sám
                 return;
             }
 
