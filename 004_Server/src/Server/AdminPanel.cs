@@ -245,7 +245,7 @@ public class AdminPanel
     {
         var lobbies = _lobbyManager.GetAllLobbies().Select(l => new
         {
-            lobbyId = l.LobbyId,
+            id = l.LobbyId,
             joinCode = l.JoinCode,
             phase = l.Phase.ToString(),
             players = l.GetPlayers().Select(p => new
@@ -501,8 +501,8 @@ public class AdminPanel
                 phaseEndTime = lobby.PhaseEndTime?.ToString("o"),
                 players = lobby.GetPlayers().Select(p => new
                 {
-                    playerId = p.PlayerId,
-                    displayName = p.DisplayName,
+                    id = p.PlayerId,
+                    name = p.DisplayName,
                     state = p.State.ToString(),
                     role = p.Role.ToString(),
                     lat = p.Position.Lat,

@@ -1788,9 +1788,9 @@ function connectStatsWebSocket() {
 function updateStats(data) {
     document.getElementById('stat-lobbies').textContent = data.lobbies;
     document.getElementById('stat-players').textContent = data.players;
-    document.getElementById('stat-memory').textContent = data.memoryMb + ' MB';
+    document.getElementById('stat-memory').textContent = data.memoryMB + ' MB';
     
-    const uptime = formatUptime(data.uptime);
+    const uptime = formatUptime(data.uptimeSeconds);
     document.getElementById('stat-uptime').textContent = uptime;
     document.getElementById('server-uptime').textContent = uptime;
     
@@ -1924,7 +1924,7 @@ function spectate(lobbyId) {
     spectateWs.onmessage = (event) => {
         const data = JSON.parse(event.data);
         if (data.type === 'state') {
-            updateSpectateView(data.lobby);
+            updateSpectateView(data.data);
         }
     };
     
@@ -1956,7 +1956,7 @@ function updateSpectateView(lobby) {
     
     // Update map center if needed
     if (lobby.settings && lobby.settings.center) {
-        const center = [lobby.settings.center.lat, lobby.settings.center.lng];
+        const center = [lobby.settings.center.lat, lobby.settings.center.lon];
         if (spectateMap.getZoom() < 10) {
             spectateMap.setView(center, 16);
         }
@@ -1986,7 +1986,7 @@ function updateSpectateView(lobby) {
     updateBodiesOnMap(lobby.bodies);
     
     // Update sabotage
-    updateSabotage(lobby.sabotage);
+    updateSabotage(lobby.activeSabotage);
     
     // Update votes
     updateVotes(lobby.votes, lobby.players, lobby.phase);
@@ -2008,7 +2008,7 @@ function updatePlayersOnMap(players) {
         
         if (playerMarkers[player.id]) {
             // Update position
-            playerMarkers[player.id].setLatLng([player.lat, player.lng]);
+            playerMarkers[player.id].setLatLng([player.lat, player.lon]);
         } else {
             // Create marker
             const icon = L.divIcon({
@@ -2018,7 +2018,7 @@ function updatePlayersOnMap(players) {
                 iconAnchor: [16, 16]
             });
             
-            playerMarkers[player.id] = L.marker([player.lat, player.lng], { icon })
+            playerMarkers[player.id] = L.marker([player.lat, player.lon], { icon })
                 .bindPopup(`<b>${escapeHtml(player.name)}</b><br>Role: ${player.role}<br>State: ${player.state}`)
                 .addTo(spectateMap);
         }
@@ -2050,7 +2050,7 @@ function updateTasksOnMap(tasks) {
     tasks.forEach(task => {
         const isComplete = task.completedBy && task.completedBy.length > 0;
         
-        if (!taskMarkers[task.id]) {
+        if (!taskMarkers[task.taskId]) {
             const icon = L.divIcon({
                 className: 'task-marker-container',
                 html: `<div class="task-marker ${isComplete ? 'completed' : ''}"></div>`,
@@ -2058,7 +2058,7 @@ function updateTasksOnMap(tasks) {
                 iconAnchor: [10, 10]
             });
             
-            taskMarkers[task.id] = L.marker([task.lat, task.lng], { icon })
+            taskMarkers[task.taskId] = L.marker([task.lat, task.lon], { icon })
                 .bindPopup(`<b>${task.name}</b>`)
                 .addTo(spectateMap);
         }
@@ -2094,7 +2094,7 @@ function updateBodiesOnMap(bodies) {
                 iconAnchor: [12, 12]
             });
             
-            bodyMarkers[body.victimId] = L.marker([body.lat, body.lng], { icon })
+            bodyMarkers[body.victimId] = L.marker([body.lat, body.lon], { icon })
                 .addTo(spectateMap);
         }
     });
@@ -2136,15 +2136,15 @@ function updateSabotage(sabotage) {
     // Show repair stations
     if (sabotage.repairStations) {
         sabotage.repairStations.forEach(rs => {
-            if (!repairMarkers[rs.id]) {
+            if (!repairMarkers[rs.stationId]) {
                 const icon = L.divIcon({
                     className: 'repair-marker-container',
-                    html: `<div class="repair-marker ${rs.isRepaired ? 'repaired' : ''}">🔧</div>`,
+                    html: `<div class="repair-marker ${rs.repaired ? 'repaired' : ''}">🔧</div>`,
                     iconSize: [24, 24],
                     iconAnchor: [12, 12]
                 });
                 
-                repairMarkers[rs.id] = L.marker([rs.lat, rs.lng], { icon }).addTo(spectateMap);
+                repairMarkers[rs.stationId] = L.marker([rs.lat, rs.lon], { icon }).addTo(spectateMap);
             }
         });
     }
@@ -2182,13 +2182,12 @@ function updateVotes(votes, players, phase) {
 }
 
 function renderBuildings(mapData) {
-    if (!mapData || !mapData.elements) return;
+    if (!mapData || !mapData.buildings) return;
     
-    mapData.elements
-        .filter(el => el.type === 'way' && el.tags && (el.tags.building || el.tags.amenity))
+    mapData.buildings
         .forEach(way => {
-            if (way.geometry) {
-                const coords = way.geometry.map(p => [p.lat, p.lon]);
+            if (way.outline) {
+                const coords = way.outline.map(p => [p.lat, p.lon]);
                 const polygon = L.polygon(coords, {
                     color: '#00d4ff',
                     weight: 1,
