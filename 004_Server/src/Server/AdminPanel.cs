@@ -539,7 +539,7 @@ public class AdminPanel
                         repaired = rs.IsRepaired
                     })
                 },
-                votes = lobby.Phase == GamePhase.Voting ? lobby.GetVotes() : null,
+                votes = lobby.Phase == GamePhase.Meeting ? lobby.GetVotes() : null,
                 settings = new
                 {
                     center = new { lat = lobby.Settings.PlayAreaCenter.Lat, lon = lobby.Settings.PlayAreaCenter.Lon },

@@ -2154,7 +2154,7 @@ function updateVotes(votes, players, phase) {
     const panel = document.getElementById('spectate-votes-panel');
     const display = document.getElementById('spectate-votes');
     
-    if (phase !== 'Voting' || !votes) {
+    if (phase !== 'Meeting' || !votes) {
         panel.style.display = 'none';
         return;
     }
