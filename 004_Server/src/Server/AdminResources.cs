@@ -1903,12 +1903,15 @@ function spectate(lobbyId) {
     currentLobbyId = lobbyId;
     showView('spectate');
     
-    // Initialize map if needed
-    if (!spectateMap) {
+    // Initialize map if needed (a new one for another lobby)
+    if (spectateMap?.lobbyId !== lobbyId) {
+        spectateMap?.remove();
+        playerMarkers = {}; taskMarkers = {}; bodyMarkers = {}; repairMarkers = {}; buildingLayers = [];
         spectateMap = L.map('spectate-map', {
             zoomControl: true,
             attributionControl: false
         }).setView([50.0, 14.0], 15);
+        spectateMap.lobbyId = lobbyId;
         
         L.tileLayer('https://{s}.basemaps.cartocdn.com/dark_all/{z}/{x}/{y}{r}.png', {
             maxZoom: 19
@@ -1957,7 +1960,7 @@ function updateSpectateView(lobby) {
     // Update map center if needed
     if (lobby.settings && lobby.settings.center) {
         const center = [lobby.settings.center.lat, lobby.settings.center.lon];
-        if (spectateMap.getZoom() < 10) {
+        if (!spectateMap.playAreaCircle) {
             spectateMap.setView(center, 16);
         }
         
