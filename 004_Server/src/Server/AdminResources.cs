@@ -2071,8 +2071,7 @@ function updateTasksOnMap(tasks) {
 function updateTaskProgress(tasks, players) {
     if (!tasks) return;
     
-    const crewPlayers = players.filter(p => p.role === 'Crew');
-    const totalRequired = tasks.length * crewPlayers.length;
+    const totalRequired = tasks.length; // each task belongs to one player
     const completed = tasks.reduce((sum, t) => sum + (t.completedBy ? t.completedBy.length : 0), 0);
     
     const percent = totalRequired > 0 ? (completed / totalRequired) * 100 : 0;
