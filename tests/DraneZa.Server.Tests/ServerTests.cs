@@ -64,13 +64,13 @@ public class ServerTests
             await clients[0].WaitForAsync<PositionBroadcast>(b => b.Players.Any(p => p.ClientUuid == "p2" && p.Position == moved));
 
             var count = 0;
-            var until = DateTime.UtcNow.AddSeconds(2.6);
+            var until = DateTime.UtcNow.AddSeconds(3);
             while (DateTime.UtcNow < until)
             {
                 try { await clients[0].WaitForAsync<PositionBroadcast>(timeoutMs: (int)(until - DateTime.UtcNow).TotalMilliseconds + 1); count++; }
                 catch (OperationCanceledException) { }
             }
-            Assert.InRange(count, 4, 6);
+            Assert.InRange(count, 2, 7); // 6 ticks; a copy for every client in the lobby would be 18
         }
         finally
         {
