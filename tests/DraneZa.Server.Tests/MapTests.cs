@@ -98,6 +98,7 @@ public class MapTests
         var ready = await owner.WaitForEventAsync("MapDataReady");
         Assert.Equal(JsonValueKind.Null, ((JsonElement)ready.Payload!).GetProperty("mapData").ValueKind);
         await owner.SendAsync(new MapDataReceived());
+        await other.WaitForEventAsync("MapDataReady");
         await other.SendAsync(new MapDataReceived());
         await owner.WaitForEventAsync("GameStarted");
         Assert.Empty(overpass.Queries);

@@ -8,7 +8,7 @@ public class PersistenceTests
     [Fact]
     public async Task Lobby_events_go_to_its_wal_with_snapshots_by_event_count_and_by_interval()
     {
-        using var harness = await new LobbyHarness(c => { c.SnapshotEvents = 3; c.SnapshotIntervalMs = 500; }).WithPlayersAsync("a", "b", "c");
+        using var harness = await new LobbyHarness(c => { c.SnapshotEvents = 3; c.SnapshotIntervalMs = 2000; }).WithPlayersAsync("a", "b", "c");
         var lobbyId = harness.Lobby.LobbyId;
         async Task Settled()
         {
@@ -30,7 +30,7 @@ public class PersistenceTests
 
         // One more event is under SnapshotEvents; the interval takes the next snapshot
         await harness.JoinAsync("d");
-        await Task.Delay(600);
+        await Task.Delay(2100);
         await Settled();
         Assert.Equal(4, harness.Persistence.LoadLatestSnapshot(lobbyId)!.LastEventId);
         Assert.Equal(new long[] { 4 }, harness.Persistence.ReadWal(lobbyId, 3).Select(e => e.EventId));

@@ -56,7 +56,10 @@ public class ServerTests
             }
             await clients[0].SendAsync(new StartGame());
             foreach (var client in clients)
+            {
+                await client.WaitForEventAsync("MapDataReady");
                 await client.SendAsync(new MapDataReceived());
+            }
             await clients[1].WaitForEventAsync("RoleAssigned");
 
             var moved = new Position(50.00005, 14.0);

@@ -31,7 +31,10 @@ public class StatsTests
             }
             await clients["p1"].SendAsync(new StartGame());
             foreach (var client in clients.Values)
+            {
+                await client.WaitForEventAsync("MapDataReady");
                 await client.SendAsync(new MapDataReceived());
+            }
             var roles = new Dictionary<string, JsonElement>();
             foreach (var (name, client) in clients)
                 roles[name] = (JsonElement)(await client.WaitForEventAsync("RoleAssigned")).Payload!;
