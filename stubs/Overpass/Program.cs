@@ -10,6 +10,7 @@ using System.Text;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using System.Web;
+using DraneZa.Server;
 
 if (args.Length < 1 || !int.TryParse(args[0], out var port))
 {
@@ -57,7 +58,7 @@ string Answer(string query)
         var (radius, lat, lon) = (Number(m.Groups[3].Value), Number(m.Groups[4].Value), Number(m.Groups[5].Value));
         chosen.UnionWith(elements.Where(e => (string?)e["type"] == m.Groups[1].Value
             && filters.All(f => TagMatches((string?)e["tags"]?[f.Key], f.Op, f.Value))
-            && Points(e).Any(p => Distance(p.Lat, p.Lon, lat, lon) <= radius)));
+            && Points(e).Any(p => MapHelper.Haversine(p.Lat, p.Lon, lat, lon) <= radius)));
     }
 
     var result = new JsonArray(elements.Where(chosen.Contains).Select(e => e.DeepClone()).ToArray());
@@ -88,13 +89,3 @@ IEnumerable<(double Lat, double Lon)> Points(JsonObject e) => (string?)e["type"]
         .Select(id => ((double)nodes[id]["lat"]!, (double)nodes[id]["lon"]!));
 
 static double Number(string s) => double.Parse(s, CultureInfo.InvariantCulture);
-
-// Great-circle distance in metres.
-static double Distance(double lat1, double lon1, double lat2, double lon2)
-{
-    const double R = 6371000;
-    double dLat = (lat2 - lat1) * Math.PI / 180, dLon = (lon2 - lon1) * Math.PI / 180;
-    var a = Math.Sin(dLat / 2) * Math.Sin(dLat / 2)
-        + Math.Cos(lat1 * Math.PI / 180) * Math.Cos(lat2 * Math.PI / 180) * Math.Sin(dLon / 2) * Math.Sin(dLon / 2);
-    return 2 * R * Math.Asin(Math.Sqrt(a));
-}
