@@ -24,8 +24,7 @@ public sealed class TestServer : IDisposable
     private TestServer(ServerConfig? config)
     {
         Folder = Directory.CreateTempSubdirectory("draneza-test-").FullName;
-        TcpPort = FreePort();
-        HttpPort = FreePort();
+        (TcpPort, HttpPort) = FreePorts();
         config?.Save(Path.Combine(Folder, "appsettings.json"));
 
         var start = new ProcessStartInfo("dotnet")
@@ -49,34 +48,47 @@ public sealed class TestServer : IDisposable
     public string Output { get { lock (_output) return _output.ToString(); } }
 
     /// <summary>
-    /// Starts the server and waits until its TCP and HTTP listeners are up.
+    /// Starts the server and waits until its TCP and HTTP listeners are up;
+    /// starts again on other ports when another process took one of them meanwhile.
     /// </summary>
     public static async Task<TestServer> StartAsync(ServerConfig? config = null)
     {
-        var server = new TestServer(config);
-        var deadline = DateTime.UtcNow.AddSeconds(30);
-        while (!(server.Output.Contains("TCP server naslouchá") && server.Output.Contains("HTTP Stats API naslouchá")))
+        for (var attempt = 1; ; attempt++)
         {
-            if (DateTime.UtcNow > deadline || server._process.HasExited)
+            var server = new TestServer(config);
+            var deadline = DateTime.UtcNow.AddSeconds(30);
+            while (!(server.Output.Contains("TCP server naslouchá") && server.Output.Contains("HTTP Stats API naslouchá")))
             {
-                server.Dispose();
-                throw new TimeoutException("Server did not start:\n" + server.Output);
+                var portTaken = server._process.HasExited || server.Output.Contains("Nelze spustit HTTP Stats API");
+                if (DateTime.UtcNow > deadline || portTaken)
+                {
+                    var output = server.Output;
+                    server.Dispose();
+                    if (portTaken && attempt < 3) break;
+                    throw new TimeoutException("Server did not start:\n" + output);
+                }
+                await Task.Delay(100);
             }
-            await Task.Delay(100);
+            if (!server._process.HasExited && server.Output.Contains("HTTP Stats API naslouchá")) return server;
         }
-        return server;
     }
 
     public Task<GameConnection> ConnectAsync(string clientUuid, string displayName) =>
         GameConnection.ConnectAsync("127.0.0.1", TcpPort, clientUuid, displayName);
 
-    private static int FreePort()
+    /// <summary>
+    /// Two different free ports, both held open until both are chosen.
+    /// </summary>
+    private static (int Tcp, int Http) FreePorts()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
+        var tcp = new TcpListener(IPAddress.Loopback, 0);
+        var http = new TcpListener(IPAddress.Loopback, 0);
+        tcp.Start();
+        http.Start();
+        var ports = (((IPEndPoint)tcp.LocalEndpoint).Port, ((IPEndPoint)http.LocalEndpoint).Port);
+        tcp.Stop();
+        http.Stop();
+        return ports;
     }
 
     public void Dispose()
