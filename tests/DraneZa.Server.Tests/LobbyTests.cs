@@ -88,13 +88,42 @@ public class LobbyTests
         await Task.Delay(meeting.DiscussionEndTime!.Value - DateTime.UtcNow + TimeSpan.FromMilliseconds(100));
         foreach (var voter in crew.Skip(1))
             Assert.True((await harness.SendForAckAsync(voter, new CastVote { TargetClientUuid = impostor })).Success);
-        Assert.True((await harness.SendForAckAsync(impostor, new CastVote())).Success);
+        Assert.True((await harness.SendForAckAsync(impostor, new CastVote { TargetClientUuid = "SKIP" })).Success);
 
         var closed = (VotingClosedPayload)(await harness.WaitForEventAsync(crew[1], "VotingClosed")).Payload!;
         Assert.Equal(impostor, closed.EjectedPlayerId);
         Assert.Equal(4, closed.VoteCounts[impostor]);
+        Assert.Equal(1, closed.VoteCounts["__SKIP__"]);
         var ended = (GameEndedPayload)(await harness.WaitForEventAsync(crew[1], "GameEnded")).Payload!;
         Assert.Equal("Crew", ended.WinningFaction);
+    }
+
+    [Fact]
+    public async Task Anti_cheat_restricts_then_removes_a_teleporting_player_but_not_a_walking_one()
+    {
+        using var harness = await new LobbyHarness(c => c.DefaultTaskCount = 1).WithPlayersAsync("p1", "p2", "p3", "p4");
+        var roles = await harness.StartGameAsync();
+        var crew = roles.Where(r => r.Value.Role == PlayerRole.Crew).Select(r => r.Key).ToList();
+        var (walker, teleporter) = (crew[0], crew[1]);
+        var task = Assert.Single(roles[walker].Tasks);
+
+        // Each round the teleporter jumps 111 m and the walker steps a fifth of the way to its task;
+        // the walker's Ack follows the teleporter's move, as the lobby takes messages in order
+        async Task RoundAsync(int round)
+        {
+            await harness.SendAsync(teleporter, new UpdatePosition { Position = new Position(Center.Lat + (round % 2) * 0.001, Center.Lon) });
+            var step = new Position(Center.Lat + (task.Location.Lat - Center.Lat) * round / 5, Center.Lon + (task.Location.Lon - Center.Lon) * round / 5);
+            await harness.SendForAckAsync(walker, new UpdatePosition { Position = step });
+            await Task.Delay(200);
+        }
+        for (var round = 1; round <= 3; round++) await RoundAsync(round);
+        Assert.Equal("Akce blokována", (await harness.SendForAckAsync(teleporter, new TaskComplete { TaskId = roles[teleporter].Tasks[0].TaskId })).Error);
+
+        for (var round = 4; round <= 5; round++) await RoundAsync(round);
+        var left = (PlayerLeftPayload)(await harness.WaitForEventAsync(walker, "PlayerLeft")).Payload!;
+        Assert.Equal((teleporter, "Anti-cheat kick"), (left.ClientUuid, left.Reason));
+        var ack = await harness.SendForAckAsync(walker, new TaskComplete { TaskId = task.TaskId });
+        Assert.True(ack.Success, ack.Error);
     }
 
     [Fact]

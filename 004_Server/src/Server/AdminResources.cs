@@ -2012,6 +2012,8 @@ function updatePlayersOnMap(players) {
         if (playerMarkers[player.id]) {
             // Update position
             playerMarkers[player.id].setLatLng([player.lat, player.lon]);
+            const markerEl = playerMarkers[player.id].getElement()?.querySelector('.player-marker');
+            if (markerEl) markerEl.className = `player-marker ${roleClass} ${isAlive ? '' : 'dead'}`;
         } else {
             // Create marker
             const icon = L.divIcon({
@@ -2166,7 +2168,7 @@ function updateVotes(votes, players, phase) {
     // Count votes
     const voteCounts = {};
     Object.values(votes).forEach(targetId => {
-        voteCounts[targetId] = (voteCounts[targetId] || 0) + 1;
+        voteCounts[targetId ?? 'skip'] = (voteCounts[targetId ?? 'skip'] || 0) + 1;
     });
     
     // Get player names

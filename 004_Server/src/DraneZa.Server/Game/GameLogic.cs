@@ -198,6 +198,7 @@ public class GameLogic
         }
 
         // Zkontroluj platnost targetu
+        if (targetId == "SKIP") targetId = null; // "SKIP" je přeskočení, stejně jako null
         if (targetId != null)
         {
             if (!players.TryGetValue(targetId, out var targetPlayer))
