@@ -59,6 +59,23 @@ public class LobbyTests
     }
 
     [Fact]
+    public async Task Players_leaving_during_loading_no_longer_count_towards_the_map_confirmations()
+    {
+        using var harness = await new LobbyHarness().WithPlayersAsync("owner", "b", "c", "d");
+        Assert.True((await harness.SendForAckAsync("owner", new StartGame())).Success);
+        await harness.SendForAckAsync("owner", new MapDataReceived());
+        await harness.SendForAckAsync("c", new MapDataReceived());
+        await harness.Lobby.RemovePlayerAsync("c", "left");
+
+        await harness.SendForAckAsync("b", new MapDataReceived());
+        Assert.Equal(GamePhase.Loading, harness.Lobby.Phase);
+
+        await harness.Lobby.RemovePlayerAsync("d", "left");
+        await harness.WaitForEventAsync("owner", "RoleAssigned");
+        Assert.Equal(GamePhase.Playing, harness.Lobby.Phase);
+    }
+
+    [Fact]
     public async Task Start_alone_is_refused()
     {
         using var harness = await new LobbyHarness().WithPlayersAsync("owner");

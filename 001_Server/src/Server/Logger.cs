@@ -4,9 +4,10 @@ namespace DraneZa.Server;
 
 public static class LoggerExtensions
 {
+    private static readonly ILoggerFactory ConsoleLoggerFactory = LoggerFactory.Create(builder => builder.AddConsole());
+
     public static ILogger<T> CreateLogger<T>(this ILogger logger)
     {
-        var factory = LoggerFactory.Create(builder => builder.AddConsole());
-        return factory.CreateLogger<T>();
+        return ConsoleLoggerFactory.CreateLogger<T>();
     }
 }

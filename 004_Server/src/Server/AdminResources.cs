@@ -2066,6 +2066,8 @@ function updateTasksOnMap(tasks) {
             taskMarkers[task.taskId] = L.marker([task.lat, task.lon], { icon })
                 .bindPopup(`<b>${task.name}</b>`)
                 .addTo(spectateMap);
+        } else {
+            taskMarkers[task.taskId].getElement()?.querySelector('.task-marker')?.classList.toggle('completed', isComplete);
         }
     });
 }

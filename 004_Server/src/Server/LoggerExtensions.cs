@@ -4,12 +4,14 @@ namespace DraneZa.Server;
 
 public static class LoggerExtensions
 {
+    private static readonly ILoggerFactory ConsoleLoggerFactory = LoggerFactory.Create(builder => builder.AddConsole());
+
     public static ILogger<T> CreateLogger<T>(this ILogger logger)
     {
         if (logger is ILoggerFactory factory)
         {
             return factory.CreateLogger<T>();
         }
-        return new LoggerFactory().CreateLogger<T>();
+        return ConsoleLoggerFactory.CreateLogger<T>();
     }
 }

@@ -23,7 +23,7 @@ public class LobbyActor : IDisposable
     private readonly Task _processingTask;
 
     private readonly Dictionary<string, Player> _players = new();
-    private readonly Dictionary<string, ClientConnection> _connections = new();
+    private readonly ConcurrentDictionary<string, ClientConnection> _connections = new();
     private readonly List<Body> _bodies = new();
     private readonly List<GameTask> _tasks = new();
 
@@ -392,7 +392,8 @@ public class LobbyActor : IDisposable
                 ConnectedAt = DateTime.UtcNow
             };
 
-            _players[action.ClientUuid] = player;
+            lock (_players)
+                _players[action.ClientUuid] = player;
 
             // Zajistit že hráč existuje v DB
             _statsDb.EnsurePlayerExists(action.ClientUuid, action.DisplayName);
@@ -415,8 +416,10 @@ public class LobbyActor : IDisposable
             return;
 
         var wasOwner = player.IsOwner;
-        _players.Remove(action.ClientUuid);
+        lock (_players)
+            _players.Remove(action.ClientUuid);
         _connections.TryRemove(action.ClientUuid, out _);
+        _playersWithMapData.Remove(action.ClientUuid);
 
         var evt = CreateEvent("PlayerLeft", action.ClientUuid, new PlayerLeftPayload
         {
@@ -430,6 +433,10 @@ public class LobbyActor : IDisposable
         {
             ElectNewOwner();
         }
+
+        // Pokud ve fázi načítání už všichni zbývající hráči potvrdili mapová data, hra začne
+        if (_phase == GamePhase.Loading && _players.Count > 0 && _playersWithMapData.Count >= _players.Count)
+            StartGameAfterMapDataLoaded();
 
         _logger.LogInformation("Hráč {Uuid} opustil lobby: {Reason}", action.ClientUuid, action.Reason);
     }
@@ -1335,12 +1342,14 @@ public class LobbyActor : IDisposable
         if (IsCommsBlocked())
             return;
 
-        var playerPositions = _players.Values.Select(p => new PlayerPositionInfo
-        {
-            ClientUuid = p.ClientUuid,
-            Position = p.Position,
-            State = p.State
-        }).ToList();
+        List<PlayerPositionInfo> playerPositions;
+        lock (_players)
+            playerPositions = _players.Values.Select(p => new PlayerPositionInfo
+            {
+                ClientUuid = p.ClientUuid,
+                Position = p.Position,
+                State = p.State
+            }).ToList();
 
         var broadcast = new PositionBroadcast
         {
