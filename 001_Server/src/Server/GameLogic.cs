@@ -170,7 +170,7 @@ public class GameLogic
         var totalVotingPlayers = alivePlayerIds.Count;
 
         // Majority rule
-        var majorityThreshold = Math.Ceiling(totalVotingPlayers / 2.0);
+        var majorityThreshold = Math.Floor(totalVotingPlayers / 2.0) + 1;
 
         // Count votes
         var voteCounts = new Dictionary<string, int>();
@@ -301,6 +301,10 @@ public class GameLogic
         // Crewmates win: all tasks completed
         if (allTasksCompleted)
             return (true, "crewmates", "Все задания выполнены");
+
+        // Crewmates win: all impostors are out
+        if (aliveImpostors == 0)
+            return (true, "crewmates", "Все импостеры устранены");
 
         // Impostors win: equal or better numbers
         if (aliveImpostors >= aliveCrewmates)

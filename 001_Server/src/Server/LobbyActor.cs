@@ -358,6 +358,7 @@ public class LobbyActor : IDisposable
                 BodyId = body!.Id,
                 BodyPosition = body.Position
             });
+            await EndGameIfWonAsync();
         }
         else
         {
@@ -413,8 +414,11 @@ public class LobbyActor : IDisposable
 
         _meetings.Add(meeting);
         _phase = GamePhase.Meeting;
-        _players[callerId].EmergencyMeetingCount++;
-        _players[callerId].LastEmergencyMeetingTime = DateTime.UtcNow;
+        if (type == MeetingType.Emergency)
+        {
+            _players[callerId].EmergencyMeetingCount++;
+            _players[callerId].LastEmergencyMeetingTime = DateTime.UtcNow;
+        }
 
         await BroadcastAsync(MessageType.MeetingStarted, new MeetingStarted
         {
@@ -463,6 +467,8 @@ public class LobbyActor : IDisposable
 
                 meeting.IsClosed = true;
                 _phase = GamePhase.Running;
+                if (await EndGameIfWonAsync())
+                    return;
             }
 
             await BroadcastLobbyState();
@@ -519,6 +525,19 @@ public class LobbyActor : IDisposable
         }
 
         await BroadcastLobbyState();
+    }
+
+    // End the game when kills or ejections decide it
+    private async Task<bool> EndGameIfWonAsync()
+    {
+        var (gameOver, winner, gameReason) = _gameLogic.CheckWinConditions(_players, _tasks);
+        if (!gameOver)
+            return false;
+
+        await BroadcastAsync(MessageType.GameEnded, new GameEnded { Winner = winner, Reason = gameReason });
+        _phase = GamePhase.Lobby; // Return to lobby
+        await BroadcastLobbyState();
+        return true;
     }
 
     private async Task HandleCloseMeetingAsync(string meetingId)

@@ -24,14 +24,13 @@ public partial class LobbyManager
     private readonly ILogger _logger;
     private readonly ServerConfig _config;
     private readonly Persistence _persistence;
-    private readonly RateLimiter _rateLimiter;
+    private readonly ConcurrentDictionary<string, RateLimiter> _joinRateLimiters = new();
 
     public LobbyManager(ILoggerFactory loggerFactory, ServerConfig config, Persistence persistence)
     {
         _logger = loggerFactory.CreateLogger<LobbyManager>();
         _config = config;
         _persistence = persistence;
-        _rateLimiter = new RateLimiter(_config.JoinRateLimitPerMinute, TimeSpan.FromMinutes(1));
     }
 
     public async Task<(LobbyActor lobby, string ownerUuid, string joinCode)> CreateLobbyAsync(
@@ -78,7 +77,8 @@ public partial class LobbyManager
         string joinCode,
         string? password)
     {
-        if (!_rateLimiter.TryAcquire())
+        var limiter = _joinRateLimiters.GetOrAdd(clientIp, _ => new RateLimiter(_config.JoinRateLimitPerMinute, TimeSpan.FromMinutes(1)));
+        if (!limiter.TryAcquire())
             return (null, "rate_limit_exceeded");
 
         if (!_joinCodes.TryGetValue(joinCode.ToUpper(), out var lobbyId))
