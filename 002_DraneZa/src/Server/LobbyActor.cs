@@ -23,7 +23,7 @@ public class LobbyActor : IDisposable
     // State (only accessed from processing loop)
     private GameState? _game;
     private readonly Dictionary<string, Player> _players = [];
-    private readonly Dictionary<string, ClientConnection> _connections = [];
+    private readonly ConcurrentDictionary<string, ClientConnection> _connections = [];
     private readonly HashSet<string> _bannedPlayers = [];
     private readonly Dictionary<string, int> _lobbyCheatScores = [];
     private readonly Dictionary<string, int> _roundCheatScores = [];
@@ -92,7 +92,7 @@ public class LobbyActor : IDisposable
     /// </summary>
     public void UnregisterConnection(string clientUuid)
     {
-        _connections.Remove(clientUuid);
+        _connections.TryRemove(clientUuid, out _);
         _logger.LogDebug("Connection unregistered for {ClientUuid} in lobby {LobbyId}", clientUuid, LobbyId);
     }
 
@@ -379,6 +379,7 @@ public class LobbyActor : IDisposable
             {
                 _logger.LogError(ex, "Error processing action {ActionType} in lobby {LobbyId}",
                     action.GetType().Name, LobbyId);
+                action.Completion?.TrySetException(ex);
             }
         }
     }
@@ -490,6 +491,7 @@ public class LobbyActor : IDisposable
             ?? _players.GetValueOrDefault(action.ClientUuid);
 
         // Store position history for host teleport anti-cheat
+        var killCooldownBefore = player?.KillCooldownEnd;
         var positionPlayer = player ?? new Player { Id = action.ClientUuid, DisplayName = "", Role = PlayerRole.Crewmate, State = PlayerState.Alive, IsConnected = true, JoinedAt = DateTime.UtcNow };
         _game?.StorePosition(positionPlayer);
 
@@ -531,7 +533,7 @@ public class LobbyActor : IDisposable
                 P = error
             });
         }
-        else if ((action.Message.T == MessageTypes.PositionUpdate) && player != null && positionPlayer.KillCooldownEnd != player.KillCooldownEnd)
+        else if ((action.Message.T == MessageTypes.PositionUpdate) && player != null && player.KillCooldownEnd != killCooldownBefore)
         {
             player.KillCooldownEnd = positionPlayer.KillCooldownEnd;
             if (player.KillCooldownEnd != null)
@@ -805,7 +807,7 @@ public class LobbyActor : IDisposable
 
     private async Task Broadcast(Message message, string? excludeClient = null, int delay = 0)
     {
-        _eventCounter++;
+        var seqNum = ++_eventCounter;
         if (delay > 0)
             await Task.Delay(delay);
         foreach (var kvp in _connections)
@@ -813,7 +815,7 @@ public class LobbyActor : IDisposable
             if (kvp.Key == excludeClient)
                 continue;
 
-            await kvp.Value.SendAsync(message with { SeqNum = _eventCounter });
+            await kvp.Value.SendAsync(message with { SeqNum = seqNum });
         }
     }
 

@@ -63,6 +63,7 @@ public class OverpassService(HttpClient httpClient, ILogger<OverpassService> log
                 node["place"="settlement"]({bboxText});
                 node["amenity"]({bboxText});
             );
+            (._;>;);
             out body;
             """;
 

@@ -44,6 +44,7 @@ public class Program
 
         var listener = new System.Net.HttpListener();
         listener.Prefixes.Add("http://+:8080/api/");
+        listener.Prefixes.Add("http://+:8080/web/api/");
         listener.Start();
 
         // ── Nesneli Internet TCP Sunucu ──

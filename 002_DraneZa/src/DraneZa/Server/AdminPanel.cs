@@ -115,13 +115,12 @@ public partial class AdminPanel
             try
             {
                 // Wait for close or any message
-                using var receiveCts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
                 byte[] buffer = new byte[1024];
-                await webSocket.ReceiveAsync(new ArraySegment<byte>(buffer), receiveCts.Token);
+                await webSocket.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
             }
             catch (OperationCanceledException)
             {
-                // Timeout, check if still open
+                // Cancelled, check if still open
                 if (webSocket.State != WebSocketState.Open)
                     break;
             }

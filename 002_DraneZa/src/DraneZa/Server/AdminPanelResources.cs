@@ -311,7 +311,7 @@ async function updateSessions() {
     container.innerHTML = data.sessions.map(session => `
       <tr>
         <td>${session.sessionId}</td>
-        <td>${session.username || 'Anonymous'}</td>
+        <td>${(session.username || 'Anonymous').replace(/</g, '&lt;')}</td>
         <td>${session.lobbyId || 'N/A'}</td>
         <td>${new Date(session.createdAt).toLocaleString()}</td>
         <td><span class=""status-badge ${session.isConnected ? 'playing' : 'lobby'}"">${session.isConnected ? 'Connected' : 'Disconnected'}</span></td>
