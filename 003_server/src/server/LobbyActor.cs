@@ -20,6 +20,7 @@ public partial class LobbyActor : IDisposable
     private readonly ConcurrentDictionary<string, ClientConnection> _connections;
     private int _snapshotCounter;
     private readonly SemaphoreSlim _snapshotSemaphore = new(1, 1);
+    private readonly SemaphoreSlim _stateSemaphore = new(1, 1);
     private readonly Dictionary<string, string> _playerSabotages = new();
     private readonly Dictionary<string, bool> _playerRepairStationStatus = new();
     private readonly Dictionary<string, string?> _repairStationConflicts = new();
@@ -128,12 +129,17 @@ public partial class LobbyActor : IDisposable
         {
             try
             {
+                await _stateSemaphore.WaitAsync();
                 await ProcessActionAsync(action);
             }
             catch (Exception e)
             {
                 // Log error; never crash lobby task
                 Console.Error.WriteLine($"Error processing action in lobby {_lobby.LobbyId}: {e}");
+            }
+            finally
+            {
+                _stateSemaphore.Release();
             }
         }
     }
@@ -410,6 +416,10 @@ public partial class LobbyActor : IDisposable
 
             case MessageTypes.CompleteTask:
                 var completeTask = message as CompleteTaskMessage;
+                var taskToComplete = _lobby.Tasks.FirstOrDefault(t => t.TaskId == completeTask!.TaskId);
+                if (taskToComplete == null || taskToComplete.AssignedPlayerId != player.PlayerId || taskToComplete.Progress < taskToComplete.Steps)
+                    return RejectedDelta("Task not completed", player);
+
                 _lobby.TouchLastActivity();
                 await _eventStore.AppendAsync(_lobby.LobbyId, new
                 {
@@ -705,7 +715,7 @@ public partial class LobbyActor : IDisposable
                 return delta;
 
             case var _ when message is TriggerSabotageMessage trigger:
-                var triggerPlayer = _lobby.GetPlayerByUuid(trigger.ClientUuid);
+                var triggerPlayer = _lobby.GetPlayerByUuid(clientUuid);
                 if (triggerPlayer == null)
                     return RejectedDelta("Player not found", player);
 
@@ -772,27 +782,41 @@ public partial class LobbyActor : IDisposable
                                 return;
                         }
 
-                        currentSabotage.CurrentAction = step;
-                        currentSabotage.StartTime = DateTime.UtcNow;
-
-                        var delta = new Delta
+                        // Lobby state changes only under the lock that the action loop holds too
+                        await _stateSemaphore.WaitAsync();
+                        try
                         {
-                            DeltaType = "sabotage_start",
-                            Lobby = BuildLobbyState(),
-                            ActingPlayerId = "system",
-                            ActingPlayerName = "System"
-                        };
-                        await BroadcastAsync(delta);
-
-                        if (currentSabotage.CurrentAction >= actionsRequired)
-                        {
-                            _lobby.Phase = GamePhase.Meeting;
-                            _lobby.ClearCurrentSabotage();
-                            _lobby.ResetRepairStations();
-
                             currentSabotage = _lobby.GetCurrentSabotage();
                             if (currentSabotage == null || currentSabotage.SabotageGuid != sabotageGuid)
                                 return;
+
+                            currentSabotage.CurrentAction = step + 1;
+                            currentSabotage.StartTime = DateTime.UtcNow;
+
+                            var delta = new Delta
+                            {
+                                DeltaType = "sabotage_start",
+                                Lobby = BuildLobbyState(),
+                                ActingPlayerId = "system",
+                                ActingPlayerName = "System"
+                            };
+                            await BroadcastAsync(delta);
+
+                            if (currentSabotage.CurrentAction >= actionsRequired)
+                            {
+                                currentSabotage.EndTime = DateTime.UtcNow;
+                                _lobby.Phase = GamePhase.Meeting;
+                                _lobby.ClearCurrentSabotage();
+                                _lobby.ResetRepairStations();
+
+                                currentSabotage = _lobby.GetCurrentSabotage();
+                                if (currentSabotage == null || currentSabotage.SabotageGuid != sabotageGuid)
+                                    return;
+                            }
+                        }
+                        finally
+                        {
+                            _stateSemaphore.Release();
                         }
                     }
 
@@ -972,6 +996,7 @@ public partial class LobbyActor : IDisposable
         }
         _cts.Dispose();
         _snapshotSemaphore.Dispose();
+        _stateSemaphore.Dispose();
     }
 }
 
