@@ -2191,9 +2191,9 @@ function renderBuildings(mapData) {
     if (!mapData || !mapData.buildings) return;
     
     mapData.buildings
-        .forEach(way => {
-            if (way.outline) {
-                const coords = way.outline.map(p => [p.lat, p.lon]);
+        .forEach(building => {
+            if (building.outline) {
+                const coords = building.outline.map(p => [p.lat, p.lon]);
                 const polygon = L.polygon(coords, {
                     color: '#00d4ff',
                     weight: 1,

@@ -43,8 +43,7 @@ public class Persistence
                 if (fileInfo.Length > _config.WalMaxSizeMb * 1024 * 1024)
                 {
                     // Rotace: otevři nový soubor
-                    string newPath = Path.Combine(lobbyDir, $"wal_{DateTime.UtcNow:yyyyMMddHHmmss}.ndjson");
-                    walPath = newPath;
+                    walPath = Path.Combine(lobbyDir, $"wal_{DateTime.UtcNow:yyyyMMddHHmmss}.ndjson");
                 }
             }
 
@@ -120,8 +119,7 @@ public class Persistence
         string json = JsonSerializer.Serialize(snapshot, JsonOptions.Indented);
         
         // Checksum
-        string checksum = ComputeChecksum(json);
-        snapshot.Checksum = checksum;
+        snapshot.Checksum = ComputeChecksum(json);
         json = JsonSerializer.Serialize(snapshot, JsonOptions.Indented);
 
         string filePath = Path.Combine(lobbyDir, $"snapshot_{snapshot.LastEventId}.json");

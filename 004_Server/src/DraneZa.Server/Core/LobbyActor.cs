@@ -1184,7 +1184,7 @@ public class LobbyActor : IDisposable
     {
         _phase = GamePhase.Ended;
 
-        var realistPlayers = _players.Values
+        var winnerIds = _players.Values
             .Where(p => (winningFaction == "Crew" && p.Role == PlayerRole.Crew) ||
                        (winningFaction == "Impostor" && p.Role == PlayerRole.Impostor))
             .Select(p => p.ClientUuid)
@@ -1194,7 +1194,7 @@ public class LobbyActor : IDisposable
         {
             WinningFaction = winningFaction,
             Reason = reason,
-            Winners = realistPlayers
+            Winners = winnerIds
         });
         PersistAndBroadcast(evt);
 
@@ -1592,7 +1592,7 @@ public class LobbyActor : IDisposable
         var sabotageId = _currentSabotage.SabotageId;
         var stationId = station.StationId;
         var repairingPlayerId = player.ClientUuid;
-        var holdMs = (int)station.RepairDurationMs;
+        var holdMs = station.RepairDurationMs;
         _ = Task.Run(async () =>
         {
             await Task.Delay(holdMs);

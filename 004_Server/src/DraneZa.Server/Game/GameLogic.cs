@@ -129,7 +129,7 @@ public class GameLogic
         string? reportedBodyId, int arrivalBaseMs, int votingPhaseMs, int discussionPhaseMs)
     {
         var now = DateTime.UtcNow;
-        var meeting = new Meeting
+        return new Meeting
         {
             MeetingId = Guid.NewGuid().ToString("N")[..8],
             Type = type,
@@ -143,8 +143,6 @@ public class GameLogic
                 : null,
             VotingEndTime = now.AddMilliseconds(arrivalBaseMs + discussionPhaseMs + votingPhaseMs)
         };
-
-        return meeting;
     }
 
     // ===== Check arrival =====

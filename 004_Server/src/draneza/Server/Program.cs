@@ -28,27 +28,27 @@ public partial class Program
     public static async Task Main(string[] args)
     {
         // Parse command line arguments
-        var portMinutes = -1;
+        var exitAfterMinutes = -1;
         
         for (var i = 0; i < args.Length; i++)
         {
             if (args[i] == "--port-minus-n" && i + 1 < args.Length)
             {
-                if (int.TryParse(args[i + 1], out portMinutes))
+                if (int.TryParse(args[i + 1], out exitAfterMinutes))
                 {
-                    Console.WriteLine($"Welcome test-server! Exiting in {portMinutes}!");
+                    Console.WriteLine($"Welcome test-server! Exiting in {exitAfterMinutes}!");
                     i++; // Skip next arg
                 }
             }
         }
         
         // Start timer task if in test mode
-        if (portMinutes >= 0)
+        if (exitAfterMinutes >= 0)
         {
             _ = Task.Run(async () =>
             {
-                await Task.Delay(portMinutes * 60 * 1000);
-                Console.WriteLine($"The server has been running for {portMinutes}min and is shutting down now automatically due to the note \"Exits in N min\"");
+                await Task.Delay(exitAfterMinutes * 60 * 1000);
+                Console.WriteLine($"The server has been running for {exitAfterMinutes}min and is shutting down now automatically due to the note \"Exits in N min\"");
                 Environment.Exit(0);
             });
         }
@@ -742,7 +742,7 @@ public partial class Program
     private static async Task SendDataAsync(NetworkStream stream, byte[] data)
     {
         // Prefix s délkou (4 bytes, big-endian)
-        var lengthBuffer = BitConverter.GetBytes((int)data.Length);
+        var lengthBuffer = BitConverter.GetBytes(data.Length);
         if (BitConverter.IsLittleEndian) Array.Reverse(lengthBuffer);
 
         await stream.WriteAsync(lengthBuffer);
