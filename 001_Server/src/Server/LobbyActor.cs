@@ -37,8 +37,7 @@ public class LobbyActor : IDisposable
         _gameLogic = new GameLogic();
         _antiCheat = new AntiCheat();
         
-        var unboundedChannel = Channel.CreateUnbounded<LobbyAction>();
-        _channel = unboundedChannel;
+        _channel = Channel.CreateUnbounded<LobbyAction>();
         
         _processorTask = Task.Run(ProcessActionsAsync);
         
@@ -451,7 +450,7 @@ public class LobbyActor : IDisposable
             return;
         }
 
-        if (meeting.IsK_VotingPhase())
+        if (meeting.IsVotingPhase())
         {
             var (ejectedId, isTie, voteCounts) = _gameLogic.ResolveVoting(meeting, _players, _settings.TiePolicy);
 
