@@ -307,16 +307,16 @@ public class LobbyActor : IDisposable
         if (_game == null || _game.Phase != GamePhase.Gameplay)
             return;
 
-        var state = _game.Players.Values
+        var alivePlayers = _game.Players.Values
             .Where(p => p.State == PlayerState.Alive && p.LastPosition != null)
             .ToList();
 
-        if (state.Count == 0)
+        if (alivePlayers.Count == 0)
             return;
         
         _positionBroadcastCounter ++;
 
-        foreach (var player in state)
+        foreach (var player in alivePlayers)
         {
             var jitterMs = (_positionBroadcastCounter % (Constants.Networking.MaxEchosDelayMs-Constants.Networking.MinEchosDelayMs)) + Constants.Networking.MinEchosDelayMs;
             var message = new Message
@@ -507,7 +507,7 @@ public class LobbyActor : IDisposable
             RoundCheatScores = _roundCheatScores,
             BroadcastSystemMessage = BroadcastSystemMessage,
             Logger = _logger,
-            PersistEvent = dynamic => PersistEventAsync(action.Message.T, dynamic),
+            PersistEvent = payload => PersistEventAsync(action.Message.T, payload),
             PersistSnapshot = PersistSnapshotAsync,
             OnPhaseChanged = ScheduleMeetingCloseTimer,
             OnSpawnPositionsReady = OnSpawnPositionsReady,

@@ -50,7 +50,7 @@ public static class MapHelper
 }
 
 /// <summary>
-/// Lobby-ected player state and metadata.
+/// Connected player state and metadata.
 /// </summary>
 public class Player
 {

@@ -18,8 +18,7 @@ public static class MessageSerializer
         var payloadJson = JsonSerializer.Serialize(msg.Payload, JsonOptions.Default);
         msg.Checksum = ComputeChecksum(payloadJson);
         
-        var json = JsonSerializer.SerializeToUtf8Bytes(msg, JsonOptions.Default);
-        return json;
+        return JsonSerializer.SerializeToUtf8Bytes(msg, JsonOptions.Default);
     }
     
     /// <summary>

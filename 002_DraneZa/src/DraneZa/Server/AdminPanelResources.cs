@@ -207,7 +207,7 @@ body { font-family: Arial, sans-serif; background: #1a1a2e; color: #eee; min-hei
     public static string JavaScript => @"const API_BASE = window.location.origin;
 let connectionStatus = 'connecting';
 let updateInterval = null;
-let lobbiesWs = null;
+let lobbyWs = null;
 
 function updateConnectionStatus(status) {
   connectionStatus = status;
@@ -416,11 +416,11 @@ function selectLobby(lobbyId) {
 }
 
 function connectLobbyWebSocket(lobbyId) {
-  if (lobbiesWs) lobbiesWs.close();
+  if (lobbyWs) lobbyWs.close();
   const sessionId = `admin-${Date.now()}`;
-  lobbiesWs = new WebSocket(`ws://${window.location.host}/ws/lobby?lobbyId=${lobbyId}&sessionId=${sessionId}`);
-  lobbiesWs.onopen = () => addConsoleLine(`Connected to lobby ${lobbyId}`, 'system');
-  lobbiesWs.onmessage = (event) => {
+  lobbyWs = new WebSocket(`ws://${window.location.host}/ws/lobby?lobbyId=${lobbyId}&sessionId=${sessionId}`);
+  lobbyWs.onopen = () => addConsoleLine(`Connected to lobby ${lobbyId}`, 'system');
+  lobbyWs.onmessage = (event) => {
     try {
       const data = JSON.parse(event.data);
       if (data.type === 'LobbyState' || data.type === 'LobbyUpdate') {
@@ -428,8 +428,8 @@ function connectLobbyWebSocket(lobbyId) {
       }
     } catch (e) { console.error('Error parsing message:', e); }
   };
-  lobbiesWs.onerror = () => addConsoleLine('WebSocket error', 'error');
-  lobbiesWs.onclose = () => addConsoleLine(`Lobby ${lobbyId} closed`, 'system');
+  lobbyWs.onerror = () => addConsoleLine('WebSocket error', 'error');
+  lobbyWs.onclose = () => addConsoleLine(`Lobby ${lobbyId} closed`, 'system');
 }
 
 function executeCommand() {
