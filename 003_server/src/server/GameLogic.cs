@@ -84,7 +84,7 @@ public class GameLogic
         int votingPhaseMs,
         int discussionPhaseMs)
     {
-        var meeting = new Meeting
+        return new Meeting
         {
             Type = type,
             CallerId = callerId,
@@ -94,8 +94,6 @@ public class GameLogic
             VotingEnds = DateTime.UtcNow.AddMilliseconds(discussionPhaseMs + votingPhaseMs),
             Phase = MeetingPhase.PreMeeting
         };
-
-        return meeting;
     }
 
     /// <summary>

@@ -399,20 +399,19 @@ public partial class LobbyActor : IDisposable
 
             case MessageTypes.TaskProgress:
                 var taskProgress = message as TaskProgressMessage;
-                var (progressed, reason2, isCompleted) = _gameLogic.TryTaskProgress(player, taskProgress!.TaskId, _lobby.Tasks, taskProgress.StepIncrement);
+                var (progressed, progressReason, isCompleted) = _gameLogic.TryTaskProgress(player, taskProgress!.TaskId, _lobby.Tasks, taskProgress.StepIncrement);
                 if (!progressed)
-                    return RejectedDelta(reason2, player);
+                    return RejectedDelta(progressReason, player);
 
                 _lobby.TouchLastActivity();
 
-                var taskDelta = new Delta
+                return new Delta
                 {
                     DeltaType = isCompleted ? "task_completed" : "task_progress",
                     Lobby = BuildLobbyState(),
                     ActingPlayerId = player.PlayerId,
                     ActingPlayerName = player.DisplayName
                 };
-                return taskDelta;
 
             case MessageTypes.CompleteTask:
                 var completeTask = message as CompleteTaskMessage;
@@ -705,14 +704,13 @@ public partial class LobbyActor : IDisposable
                     Phase = _lobby.Phase.ToString()
                 }, _cts.Token);
 
-                var delta = new Delta
+                return new Delta
                 {
                     DeltaType = "sabotage_fixed",
                     Lobby = BuildLobbyState(),
                     ActingPlayerId = player.PlayerId,
                     ActingPlayerName = player.DisplayName
                 };
-                return delta;
 
             case var _ when message is TriggerSabotageMessage trigger:
                 var triggerPlayer = _lobby.GetPlayerByUuid(clientUuid);
